@@ -1434,7 +1434,7 @@ namespace I2CClass{
 					// no address stored this way can equal it.
 					SlaveDevice[Number-1].Address = (byte)(Address & 0xfe);
 			
-					if(mode==SlaveMode.Disabled)
+					if(mode==SlaveMode.Disable)
 					{
 						SlaveDisable(Number);
 					}

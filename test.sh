@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the modem-line shim, then builds and tests every project.
+set -e
+cd "$(dirname "$0")"
+gcc -shared -fPIC -o stubs/ptymodem.so stubs/ptymodem.c -ldl
+LD_PRELOAD=$PWD/stubs/ptymodem.so xvfb-run -a dotnet test
