@@ -3,4 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 gcc -shared -fPIC -o stubs/ptymodem.so stubs/ptymodem.c -ldl
-LD_PRELOAD=$PWD/stubs/ptymodem.so xvfb-run -a dotnet test
+dotnet build
+LD_PRELOAD=$PWD/stubs/ptymodem.so xvfb-run -a dotnet test --no-build
