@@ -685,7 +685,7 @@ namespace I2CClass{
 							MsgBuf[MsgLen] |= rx_byte;
 							MsgLen++;
 							Data_Byte_No = 0;
-							AckBuf[MsgLen] = true;
+							AckBuf[MsgLen-1] = true;
 						}
 						else
 						{
