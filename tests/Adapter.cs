@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -19,6 +21,7 @@ namespace I2CClass.Tests
 		private readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		private readonly Process socat;
 		private readonly SerialPort port;
+		private readonly BlockingCollection<string> events = new BlockingCollection<string>();
 
 		public Adapter()
 		{
@@ -79,11 +82,24 @@ namespace I2CClass.Tests
 		}
 
 		/// <summary>
-		/// Opens the control and answers its handshake as a Professional 2.1 adapter; returns what
-		/// the control writes then: the configuration write, the pull-up command and CR.
+		/// Records the control's events, opens it and answers its handshake as a Professional 2.1
+		/// adapter; returns what the control writes then: the configuration write, the pull-up
+		/// command and CR.
 		/// </summary>
 		public byte[] Connect(I2CControl control)
 		{
+			control.I2CMessage += delegate
+			{
+				byte[] msg = new byte[256];
+				bool[] acks = new bool[256];
+				int len = control.Read(msg, acks);
+				events.Add(string.Format("I2CMessage {0:X2} len {1} [{2}] acks [{3}] stop {4} repeated {5} transmitted {6} {7}ms",
+					control.Address, control.Len, BitConverter.ToString(msg, 0, len), string.Concat(acks.Take(len).Select(a => a ? 1 : 0)),
+					control.StopCondition, control.RepeatedStart, control.Transmitted, (control.EndTimeStamp - control.TimeStamp).TotalMilliseconds));
+			};
+			control.Status += delegate { events.Add("Status " + control.LineStatus); };
+			control.Slave += delegate { events.Add(string.Format("Slave {0} {1:X2} request {2}", control.SlaveNumber, control.SlaveAddress, control.SlaveRequest)); };
+			control.Trigger += delegate { events.Add("Trigger " + control.TriggerDirection); };
 			control.PortName = HostName;
 			control.Open();
 			Expect(0xE2);
@@ -91,6 +107,34 @@ namespace I2CClass.Tests
 			Expect((byte)'b', (byte)'1', (byte)'1', (byte)'5', 0x0D);
 			Write(0x0D, 0x0D);
 			return Read(7);
+		}
+
+		/// <summary>
+		/// The next event the control raised, as text.
+		/// </summary>
+		public string Event()
+		{
+			string text;
+			return events.TryTake(out text, 2000) ? text : "no event";
+		}
+
+		public void ExpectNoEvent()
+		{
+			string text;
+			Assert.False(events.TryTake(out text, 200), text);
+		}
+
+		/// <summary>
+		/// The adapter's wire form of a message's bytes: one bit stream, most significant bit first,
+		/// cut into 7-bit groups.
+		/// </summary>
+		public static byte[] Groups(params byte[] bytes)
+		{
+			byte[] groups = new byte[(bytes.Length*8 + 6)/7];
+			for(int bit=0; bit<bytes.Length*8; bit++)
+				if((bytes[bit/8] & (0x80 >> (bit%8))) != 0)
+					groups[bit/7] |= (byte)(0x40 >> (bit%7));
+			return groups;
 		}
 
 		public void Dispose()
