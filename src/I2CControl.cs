@@ -1002,7 +1002,7 @@ namespace I2CClass{
 				I2cVolatileBits = (byte)(I2cVolatileBits & ~I2C_TRIGGER_ON_MATCH);
 				//clear trigger enable, input and source bits
 				I2cNonVolatileBits = (byte)(I2cNonVolatileBits & ~(I2C_TRIGGER_ENABLE|I2C_TRIGGER_INPUT_MINUS|I2C_TRIGGER_INPUT_PLUS|I2C_TRIGGER_ON_WRITE|I2C_TRIGGER_ON_SLAVE));
-				
+				I2CTriggerSetting = value;
 				switch(value)
 				{
 					case TriggerType.None :
