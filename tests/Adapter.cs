@@ -23,6 +23,11 @@ namespace I2CClass.Tests
 		private readonly SerialPort port;
 		private readonly BlockingCollection<string> events = new BlockingCollection<string>();
 
+		/// <summary>
+		/// The control under test, on DIR/host.
+		/// </summary>
+		public readonly I2CControl Control = new I2CControl();
+
 		public Adapter()
 		{
 			Directory.CreateDirectory(dir);
@@ -62,9 +67,12 @@ namespace I2CClass.Tests
 			return data;
 		}
 
-		public void Expect(params byte[] data)
+		/// <summary>
+		/// The control writes these bytes next, given in hex with a space between bytes.
+		/// </summary>
+		public void Expect(string hex)
 		{
-			Assert.Equal(BitConverter.ToString(data), BitConverter.ToString(Read(data.Length)));
+			Assert.Equal(hex, BitConverter.ToString(Read(hex.Split(' ').Length)).Replace('-', ' '));
 		}
 
 		/// <summary>
@@ -86,8 +94,9 @@ namespace I2CClass.Tests
 		/// adapter; returns what the control writes then: the configuration write, the pull-up
 		/// command and CR.
 		/// </summary>
-		public byte[] Connect(I2CControl control)
+		public byte[] Connect()
 		{
+			I2CControl control = Control;
 			control.I2CMessage += delegate
 			{
 				byte[] msg = new byte[256];
@@ -102,11 +111,30 @@ namespace I2CClass.Tests
 			control.Trigger += delegate { events.Add("Trigger " + control.TriggerDirection); };
 			control.PortName = HostName;
 			control.Open();
-			Expect(0xE2);
+			Expect("E2");
 			Write(0xF0, 0x06, 0x21);
-			Expect((byte)'b', (byte)'1', (byte)'1', (byte)'5', 0x0D);
+			Expect("62 31 31 35 0D");
 			Write(0x0D, 0x0D);
 			return Read(7);
+		}
+
+		/// <summary>
+		/// A new adapter whose control is connected.
+		/// </summary>
+		public static Adapter Connected()
+		{
+			Adapter adapter = new Adapter();
+			try
+			{
+				adapter.Connect();
+				Assert.Equal("Status OK", adapter.Event());
+				return adapter;
+			}
+			catch
+			{
+				adapter.Dispose();
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -139,6 +167,7 @@ namespace I2CClass.Tests
 
 		public void Dispose()
 		{
+			Control.Dispose();
 			port.Close();
 			if(!socat.HasExited) socat.Kill();
 			Directory.Delete(dir, true);

@@ -9,13 +9,11 @@ namespace I2CClass.Tests
 		public void OpenHandshakesAndConfiguresTheAdapter()
 		{
 			using(Adapter adapter = new Adapter())
-			using(I2CControl control = new I2CControl())
 			{
+				I2CControl control = adapter.Control;
 				control.TriggerType = TriggerType.InputRisingEdge;
 
-				byte[] written = adapter.Connect(control);
-
-				Assert.Equal("A2-49-00-04-60-91-0D", BitConverter.ToString(written));
+				Assert.Equal("A2-49-00-04-60-91-0D", BitConverter.ToString(adapter.Connect()));
 				Assert.Equal("Status OK", adapter.Event());
 				Assert.Equal(DeviceType.Professional, control.DeviceType);
 				Assert.Equal(2.1f, control.DeviceVersion);

@@ -7,12 +7,8 @@ namespace I2CClass.Tests
 		[Fact]
 		public void ForeignWriteWithRepeatedStartGivesTwoMessages()
 		{
-			using(Adapter adapter = new Adapter())
-			using(I2CControl control = new I2CControl())
+			using(Adapter adapter = Adapter.Connected())
 			{
-				adapter.Connect(control);
-				Assert.Equal("Status OK", adapter.Event());
-
 				adapter.Write(0x80, 0x05);
 				adapter.Write(Adapter.Groups(0xA0, 0x10, 0x11, 0x12, 0x13, 0x14, 0x15, 0x16, 0x17));
 				adapter.Write(0xC3);
@@ -27,12 +23,8 @@ namespace I2CClass.Tests
 		[Fact]
 		public void ProtocolErrorAndUnacknowledgedAddressAreReported()
 		{
-			using(Adapter adapter = new Adapter())
-			using(I2CControl control = new I2CControl())
+			using(Adapter adapter = Adapter.Connected())
 			{
-				adapter.Connect(control);
-				Assert.Equal("Status OK", adapter.Event());
-
 				adapter.Write(0xF9);
 				Assert.Equal("I2CMessage 00 len 0 [] acks [] stop True repeated False transmitted True 0ms", adapter.Event());
 
