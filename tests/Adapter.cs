@@ -72,7 +72,13 @@ namespace I2CClass.Tests
 		/// </summary>
 		public void Expect(string hex)
 		{
-			Assert.Equal(hex, BitConverter.ToString(Read(hex.Split(' ').Length)).Replace('-', ' '));
+			byte[] data = Read(hex.Split(' ').Length);
+			Assert.Equal(hex, Hex(data, 0, data.Length));
+		}
+
+		public static string Hex(byte[] data, int start, int count)
+		{
+			return BitConverter.ToString(data, start, count).Replace('-', ' ');
 		}
 
 		/// <summary>

@@ -21,17 +21,17 @@ namespace I2CClass.Tests
 				adapter.Write(Adapter.Groups(0xA0, 1, 2, 3, 4));
 				adapter.Write(0xD0);
 				Assert.Equal("I2CMessage A0 len 5 [A0-01-02-03-04] acks [11111] stop True repeated False transmitted True 0ms", adapter.Event());
-				adapter.Expect("A0 90 A0 A0 88 88 BF 00 " + Hex(data, 0, 16) + " A1 42 00 01 A0 4D 00 A0 80 00 A0 40 01 31");
+				adapter.Expect("A0 90 A0 A0 88 88 BF 00 " + Adapter.Hex(data, 0, 16) + " A1 42 00 01 A0 4D 00 A0 80 00 A0 40 01 31");
 
 				// The groups that hold the address and the first 16 bytes, then the next 16
 				byte[] groups = Adapter.Groups(new byte[]{0xA0}.Concat(data).ToArray());
 				adapter.Write(0x88, 0x02);
 				adapter.Write(groups.Take(19).ToArray());
 				adapter.Write(0xF5);
-				adapter.Expect("BF 10 " + Hex(data, 16, 16));
+				adapter.Expect("BF 10 " + Adapter.Hex(data, 16, 16));
 				adapter.Write(groups.Skip(19).Take(18).ToArray());
 				adapter.Write(0xF5);
-				adapter.Expect("B7 00 " + Hex(data, 32, 8));
+				adapter.Expect("B7 00 " + Adapter.Hex(data, 32, 8));
 				adapter.Write(groups.Skip(37).ToArray());
 				adapter.Write(0xD0);
 				Assert.Equal("I2CMessage A0 len 41 [A0-" + BitConverter.ToString(data) + "] acks [" + new string('1', 41) + "] stop True repeated False transmitted True 0ms", adapter.Event());
@@ -56,11 +56,6 @@ namespace I2CClass.Tests
 				adapter.Control.ReleaseBusHold();
 				adapter.Expect("73");
 			}
-		}
-
-		private static string Hex(byte[] data, int start, int count)
-		{
-			return BitConverter.ToString(data, start, count).Replace('-', ' ');
 		}
 	}
 }
