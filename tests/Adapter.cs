@@ -173,6 +173,9 @@ namespace I2CClass.Tests
 
 		public void Dispose()
 		{
+			// Mono's SerialPort joins no container, so Dispose alone would leave the port open and
+			// the receive thread running
+			Control.Close();
 			Control.Dispose();
 			port.Close();
 			if(!socat.HasExited) socat.Kill();
