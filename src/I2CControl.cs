@@ -1308,9 +1308,9 @@ namespace I2CClass{
 						break;
 					}
 				}
+				// With no slave that has data at this address there is nothing to refill.
+				if(address_pos==4) return;
 				TxMsg = new TX_MSG_ELEMENT();
-				// If no slave matches, the loop ends with address_pos 4, and indexing
-				// SlaveDevice[4] throws.
 				TxMsg.Address = SlaveDevice[address_pos].Address;
 				TxMsg.TxData = SlaveDevice[address_pos].Data;
 				TxMsg.TxLength = SlaveDevice[address_pos].Length;

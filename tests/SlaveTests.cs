@@ -32,6 +32,17 @@ namespace I2CClass.Tests
 				adapter.Expect("A0 41 04");
 				control.SlaveConfig(2, 0x44, SlaveMode.Disable);
 				adapter.Expect("A0 41 00 A1 49 00 00");
+
+				// A refill asked for a callback slave that has no data yet writes nothing
+				control.SlaveConfig(3, 0x46, SlaveMode.Callback);
+				adapter.Expect("A0 93 47 A0 8B C0 A1 49 80 80 A0 41 08");
+				adapter.Write(0x80, 0x05);
+				adapter.Write(Adapter.Groups(0x47, 0xFF));
+				adapter.Write(0xF5);
+				adapter.ExpectNothing();
+				adapter.Write(0xD0);
+				Assert.Equal("Slave 3 46 request False", adapter.Event());
+				Assert.Equal("I2CMessage 47 len 2 [47-FF] acks [11] stop True repeated False transmitted False 0ms", adapter.Event());
 			}
 		}
 	}
