@@ -23,11 +23,13 @@ namespace I2CClass
         private int msg_in = 0;
 
         /// <summary>
-        /// Never checks for overflow: adding bufsize messages without reading makes msg_in equal
-        /// msg_out, so the buffer looks empty and unread entries are overwritten.
+        /// Refuses the message and returns false when bufsize-1 messages are unread, since one more
+        /// would make msg_in equal msg_out and the buffer look empty.
         /// </summary>
         public bool Add(TX_MSG_ELEMENT TXMsg)
         {
+            if ((msg_in + 1) % bufsize == msg_out)
+                return false;
             buf[msg_in] = TXMsg;
             msg_in = msg_in + 1;
             if (msg_in == bufsize)

@@ -15,6 +15,9 @@ namespace I2CClass.Tests
 				adapter.Control.Transmit(0xA0, new byte[]{1, 2, 3, 4}, 4, 0, 0);
 				adapter.Expect("A0 90 A0 A0 88 04 B3 00 01 02 03 04 A0 4D 00 A0 80 00 A0 40 01 31");
 				adapter.Control.Transmit(0xA0, data, 40, 0, 0);
+				// The queue is full before the last of these, which it refuses
+				for(int i=0; i<4095; i++)
+					adapter.Control.Transmit(0xA0, data, 1, 0, 0);
 				adapter.ExpectNothing();
 
 				adapter.Write(0x88, 0x02);
