@@ -1111,12 +1111,16 @@ namespace I2CClass{
 			// Any nonzero BusHold value asks for a repeated start, so the bus stays held.
 			txMsg.HoldBus = BusHold==0?false:true;
 
-			TxBuffer.Add(txMsg);
-
-			if(!TxBuffer.busy)
+			// The receive thread takes the next message from the queue, so both hold its lock.
+			lock(TxBuffer)
 			{
-				TransmitMsg(TxBuffer.get());
-				TxBuffer.busy = true;
+				TxBuffer.Add(txMsg);
+
+				if(!TxBuffer.busy)
+				{
+					TransmitMsg(TxBuffer.get());
+					TxBuffer.busy = true;
+				}
 			}
 		}
 
@@ -1126,11 +1130,14 @@ namespace I2CClass{
 		/// </summary>
 		private bool VerifyTransmitTx()
 		{
-			TxBuffer.busy = false;
-			if(!TxBuffer.empty())
+			lock(TxBuffer)
 			{
-				TransmitNext();
-				TxBuffer.busy = true;
+				TxBuffer.busy = false;
+				if(!TxBuffer.empty())
+				{
+					TransmitNext();
+					TxBuffer.busy = true;
+				}
 			}
 			return true;
 		}
@@ -1392,12 +1399,15 @@ namespace I2CClass{
 			TxMsg.RequestLength = 0;
 			TxMsg.HoldBus = false;
 
-			TxBuffer.Add(TxMsg);
-
-			if(!TxBuffer.busy)
+			lock(TxBuffer)
 			{
-				TransmitMsg(TxBuffer.get());
-				TxBuffer.busy = true;
+				TxBuffer.Add(TxMsg);
+
+				if(!TxBuffer.busy)
+				{
+					TransmitMsg(TxBuffer.get());
+					TxBuffer.busy = true;
+				}
 			}
 		}
 		#endregion
