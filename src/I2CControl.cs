@@ -288,6 +288,9 @@ namespace I2CClass{
 			if(!serialPort1.IsOpen)
 			{
 				InitControl();
+				// InitControl clears the device bits; the trigger and acknowledge settings set them again.
+				TriggerType = I2CTriggerSetting;
+				AckDetect = I2CAckDetect;
 				serialPort1.Open();
 				SerialRx = new Thread(serialPortRx);
 				SerialRx.Start();

@@ -11,9 +11,10 @@ namespace I2CClass.Tests
 			using(Adapter adapter = new Adapter())
 			{
 				I2CControl control = adapter.Control;
-				control.TriggerType = TriggerType.InputRisingEdge;
+				control.TriggerType = TriggerType.OutputLowOnMaster;
+				control.AckDetect = true;
 
-				Assert.Equal("A2-49-00-04-60-91-0D", BitConverter.ToString(adapter.Connect()));
+				Assert.Equal("A2-49-00-F2-60-91-0D", BitConverter.ToString(adapter.Connect()));
 				Assert.Equal("Status OK", adapter.Event());
 				Assert.Equal(DeviceType.Professional, control.DeviceType);
 				Assert.Equal(2.1f, control.DeviceVersion);
