@@ -1228,7 +1228,11 @@ namespace I2CClass{
 			else
 				msg[msg_pos++] = (byte)(TxMsg.TxLength&0xff);
 
-			if(TxMsg.TxLength<=16)
+			if(TxMsg.TxLength==0)
+			{
+				// An address-only write loads no data.
+			}
+			else if(TxMsg.TxLength<=16)
 			{
 				// The data-write command holds (count-1) in its low nibble, so one command carries
 				// at most 16 bytes. The byte after it is the offset in the device buffer: 0 for

@@ -54,6 +54,13 @@ namespace I2CClass.Tests
 				Assert.Equal("I2CMessage A1 len 6 [A1-11-22-33-44-55] acks [111111] stop True repeated False transmitted True 0ms", adapter.Event());
 				adapter.ExpectNothing();
 
+				adapter.Control.Transmit(0xA2, new byte[0], 0, 0, 0);
+				adapter.Expect("A0 90 A2 A0 88 00 A0 4D 00 A0 80 00 A0 40 01 31");
+				adapter.Write(0x88, 0x02);
+				adapter.Write(Adapter.Groups(0xA2));
+				adapter.Write(0xD0);
+				Assert.Equal("I2CMessage A2 len 1 [A2] acks [1] stop True repeated False transmitted True 0ms", adapter.Event());
+
 				adapter.Control.Transmit(0xA0, new byte[]{7}, 1, 0, 1);
 				adapter.Expect("A0 90 A0 A0 88 01 B0 00 07 A0 4D 01 A0 80 00 A0 40 01 31");
 				adapter.Control.ReleaseBusHold();
