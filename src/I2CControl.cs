@@ -571,8 +571,8 @@ namespace I2CClass{
 								// A repeated start reported earlier in DATA (I2CNextRepeatedStart)
 								// is closed here. The low time bits are known only now, so the
 								// previous message is reported at this point. MessageTime is then
-								// moved back by rx_byte, because line 552 adds it again for the
-								// new message.
+								// moved back by rx_byte, because the line after this block adds it
+								// again for the new message.
 								if(I2CNextRepeatedStart)
 								{
 									I2CAddress = MsgBuf[0];
