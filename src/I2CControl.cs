@@ -1459,12 +1459,12 @@ namespace I2CClass{
 					{
 						//Load Slave address
 						msg[msg_pos++] = I2C_TOOL_WRITE_DATA;
-						msg[msg_pos++] = (byte)((byte)I2C_TX_ADDRESS_ARRAY_AD+Number);
+						msg[msg_pos++] = (byte)(I2C_TX_ADDRESS_ARRAY_AD+Number);
 						msg[msg_pos++] = (byte)(SlaveDevice[Number-1].Address|0x01);
 
 						//Load buffer length
 						msg[msg_pos++] = I2C_TOOL_WRITE_DATA;
-						msg[msg_pos++] = (byte)((byte)I2C_TX_BUFF_LEN_ARRAY_AD+Number);
+						msg[msg_pos++] = (byte)(I2C_TX_BUFF_LEN_ARRAY_AD+Number);
 						// Callback mode loads a length of 0xC0 with no data, so each read of this
 						// slave is answered through the Slave event.
 						msg[msg_pos++] = 0xC0;
@@ -1605,7 +1605,7 @@ namespace I2CClass{
 			if(Number>0 && Number<=4)
 			{
 				//Slave addresses have changed, update I2C Slave Address used bits
-				I2cSlAddrUsed &= (byte)~(0x01 << (int)Number);
+				I2cSlAddrUsed &= (byte)~(0x01 << Number);
 				msg[msg_pos++] = I2C_TOOL_WRITE_DATA;
 				msg[msg_pos++] = I2C_SL_ADDRESS_USED_AD;
 				msg[msg_pos++] = I2cSlAddrUsed;
@@ -1770,7 +1770,7 @@ namespace I2CClass{
 			//Write length
 			msg[msg_pos++] = I2C_TOOL_WRITE_DATA;
 			msg[msg_pos++] = (byte)(I2C_TX_BUFF_LEN_ARRAY_AD+I2C_TRIGGER_MATCH_BUFFER);
-			msg[msg_pos++] = (byte)Length;
+			msg[msg_pos++] = Length;
 
 			//enable trigger match sequence
 			I2cVolatileBits |= I2C_TRIGGER_MATCH_SEQ_VALID;
