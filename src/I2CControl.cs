@@ -1731,9 +1731,9 @@ namespace I2CClass{
 				// really gives. Example: 300000 Hz gives divider 26 and a stored speed of 307692
 				// Hz. Too slow is clamped to 31372 Hz (divider 255).
 				if(I2C_TX_BAUD_CLOCK/i > 255) i = 31372;
-				else if(I2C_TX_BAUD_CLOCK/i < 1) i = 8000000;
+				else if(I2C_TX_BAUD_CLOCK/i < 1) i = (long)I2C_TX_BAUD_CLOCK;
 				byte BaudRate = (byte)(I2C_TX_BAUD_CLOCK / i);
-				i = (long)8000000 / BaudRate;
+				i = (long)(I2C_TX_BAUD_CLOCK / BaudRate);
 				I2CBusSpeed = (int)i;
 			}
 		}
