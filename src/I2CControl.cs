@@ -83,25 +83,6 @@ namespace I2CClass{
 			RX_DATA
 		}
 
-		enum VariableAddress
-		{
-			TX_ADDRESS_ARRAY    =0x90,
-			TX_BUFF_LEN_ARRAY   =0x88,
-			TX_ADDRESS_USED     =0x40,
-			SL_ADDRESS_USED     =0x41,
-			TX_LENGTH_PAGE_COUNT=0x42,
-			RX_ADDRESS          =0x44,
-			RX_LEN_POS          =0x45,
-			RX_LENGTH           =0x46,
-			RX_LEN_OFFSET       =0x48,
-			VOLATILE_BITS       =0x49,
-			NON_VOLATILE_BITS   =0x4a,
-			BAUD_RATE           =0x4B,
-			CURRENT_TX_LENGTH   =0x4C,
-			REPEATED_START_WRITE=0x4D,
-			CURRENT_TXRX_LENGTH =0x80,
-		}
-
 		private System.ComponentModel.IContainer components;
 		private System.IO.Ports.SerialPort serialPort1;
 		private System.Windows.Forms.Timer timer2;
@@ -397,7 +378,7 @@ namespace I2CClass{
 
 							//Send Volatile and Non-Volatile bytes
 							tx_msg[0] = (byte)(I2C_TOOL_WRITE_DATA+2);
-							tx_msg[1] = (byte)VariableAddress.VOLATILE_BITS;
+							tx_msg[1] = I2C_VOLATILE_BITS_AD;
 							tx_msg[2] = I2cVolatileBits;
 							tx_msg[3] = I2cNonVolatileBits;
 							tx_msg[4] = (byte)(0-BaudRate);
@@ -1065,7 +1046,7 @@ namespace I2CClass{
 				{
 					byte[] msg = new byte[4];
 					msg[0] = (byte)(I2C_TOOL_WRITE_DATA+1);
-					msg[1] = (byte)VariableAddress.VOLATILE_BITS;
+					msg[1] = I2C_VOLATILE_BITS_AD;
 					msg[2] = I2cVolatileBits;
 					msg[3] = I2cNonVolatileBits;
 					serialPort1.Write(msg, 0, 4);
