@@ -990,18 +990,14 @@ namespace I2CClass{
 				switch(value)
 				{
 					case TriggerType.None :
-						I2CTriggerSetting = value;
 						break;
 					case TriggerType.InputEdge :
-						I2CTriggerSetting = value;
 						I2cNonVolatileBits |= I2C_TRIGGER_INPUT_PLUS | I2C_TRIGGER_INPUT_MINUS;
 						break;
 					case TriggerType.InputRisingEdge :
-						I2CTriggerSetting = value;
 						I2cNonVolatileBits |= I2C_TRIGGER_INPUT_PLUS;
 						break;
 					case TriggerType.InputFallingEdge :
-						I2CTriggerSetting = value;
 						I2cNonVolatileBits |= I2C_TRIGGER_INPUT_MINUS;
 						break;
 					case TriggerType.OutputHighOnMatch :
