@@ -223,7 +223,7 @@ namespace I2CClass{
 
 		#endregion
 
-		#region byte array field
+		#region Address = I2CAddress field
 		[Browsable(false)]
 		[ComVisible(true)]
 		public int Address
@@ -246,7 +246,7 @@ namespace I2CClass{
 
 		#endregion
 
-		#region Msg_Len field
+		#region Len = I2CLen field
 		[Browsable(false)]
 		public int Len
         {
@@ -254,7 +254,7 @@ namespace I2CClass{
         }
 		#endregion
 
-		#region Status = I2C_Line_Status field
+		#region LineStatus = I2CLineStatus field
 		[Browsable(false)]
 		public LineStutus LineStatus
         {
