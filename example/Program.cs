@@ -23,8 +23,9 @@ namespace I2CMonitor
 				Console.WriteLine("Status: {0} {1:0.0} {2}", control.DeviceType, control.DeviceVersion, control.LineStatus);
 				if(connected || given.Length == 0) return;
 				connected = true;
-				// The control finishes its handshake after this event, so the transmit waits for the message loop.
-				ui.Post(delegate { control.Transmit(given[0], given.Skip(1).ToArray(), (uint)(given.Length-1), 0, 0); }, null);
+				// The control writes the handshake's closing CR after this event returns, so the transmit waits
+				// for the message loop and a moment more, or it could reach the adapter before that CR.
+				ui.Post(delegate { Thread.Sleep(100); control.Transmit(given[0], given.Skip(1).ToArray(), (uint)(given.Length-1), 0, 0); }, null);
 			};
 			control.I2CMessage += delegate
 			{
